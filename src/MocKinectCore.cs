@@ -1,0 +1,11 @@
+namespace MocKinect
+{
+    /// <summary>
+    /// Has no members beyond an empty constructor.
+    /// </summary>
+    class MocKinectCore
+    {
+        public MocKinectCore() { }
+
+    }
+}

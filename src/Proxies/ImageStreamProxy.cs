@@ -1,0 +1,349 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
+using Microsoft.Research.Kinect.Nui;
+
+namespace MocKinect.Proxies
+{
+	public class ImageStreamProxy : BaseProxy
+	{
+		#region proxy
+
+        /// <summary>
+        /// Frames are written and read in batches of this many; one serialized array holds exactly
+        /// this count.
+        /// </summary>
+        const int NumberFiles = 15;
+
+		public ImageStreamProxy(KinectRuntimeProxy mocKinectRuntime, ImageStreamType streamType)
+			: base(mocKinectRuntime)
+		{
+			StreamType = streamType; 
+		}
+
+		/// <summary>
+		/// Unknown resolutions leave Width and Height at their previous values.
+		/// </summary>
+		private void SetImageStreamSizeFromResolution(ImageResolution resolution)
+		{
+			switch (resolution)
+			{
+				case ImageResolution.Resolution80x60:
+					Width = 80; Height = 60;
+					break;
+				case ImageResolution.Resolution320x240:
+					Width = 320; Height = 240;
+					break;
+				case ImageResolution.Resolution640x480:
+					Width = 640; Height = 480;
+					break;
+				case ImageResolution.Resolution1280x1024:
+					Width = 1280; Height = 1024;
+					break;
+				default:
+					break;
+			}
+		}
+
+        private ImageStream realImageStream
+        {
+            get 
+            {
+                if (mocKinectRuntime.RealKinectRuntime == null) return null;
+                switch (StreamType)
+                {
+                    case ImageStreamType.Depth:
+                        return mocKinectRuntime.RealKinectRuntime.DepthStream;
+                    case ImageStreamType.Video:
+                        return mocKinectRuntime.RealKinectRuntime.VideoStream;
+                    default:
+                        return null;
+                }
+            }
+        }
+
+		public ImageStreamType StreamType { get; private set; }
+
+		int width;
+		public int Width { get { return width; } private set { width = value; } }
+
+		int height;
+		public int Height { get { return height; } private set { height = value; } }
+
+		public void Open(ImageStreamType streamType, int poolSize, ImageResolution resolution, ImageType image)
+		{
+			StreamType = streamType;
+			SetImageStreamSizeFromResolution(resolution);
+            // In Replay mode the real stream is never opened and no device handler is registered.
+            if (mocKinectRuntime.MockMode != MocKinectMode.Replay) {
+                switch (streamType)
+                {
+                    case ImageStreamType.Depth:
+                        // The device handler is registered only if the application subscribed
+                        // before Open; later subscriptions get no relay.
+                        if (mocKinectRuntime.HasDepthInvokations())
+                            mocKinectRuntime.RealKinectRuntime.DepthFrameReady += mocKinectRuntime.kinectRuntime_DepthFrameReady; // Register
+                        break;
+                    case ImageStreamType.Video:
+                        if (mocKinectRuntime.HasVideoInvokations())
+                            mocKinectRuntime.RealKinectRuntime.VideoFrameReady += mocKinectRuntime.kinectRuntime_VideoFrameReady; // Register
+                        break;
+                }
+                if (realImageStream != null)
+                    realImageStream.Open(streamType, poolSize, resolution, image); 
+            }
+         }
+
+        /// <summary>
+        /// Returns null when no real stream exists outside Replay mode.
+        /// </summary>
+        public ImageFrame GetNextFrame(int MillisecondsWait)
+        {
+            ImageFrame realImageFrame = null;
+
+            if (mocKinectRuntime.MockMode == MocKinectMode.Replay)
+                return ReadNextFrame(MillisecondsWait);
+
+            if (realImageStream != null)
+            {
+                realImageFrame = realImageStream.GetNextFrame(MillisecondsWait);
+
+                if (mocKinectRuntime.MockMode == MocKinectMode.Record)
+                    Record(realImageFrame);
+
+                return realImageFrame; // Real
+            }
+
+            return null;
+        }
+		#endregion
+
+		#region replay
+        private int serializedImagesBufferIndex = 0;
+        /// <summary>
+        /// Holds one batch; in Record mode frames wait here until the batch fills, so up to 14
+        /// trailing frames are never written.
+        /// </summary>
+        private SerialisableImageFrame[] serializedImagesBuffer = new SerialisableImageFrame[NumberFiles];
+        /// <summary>
+        /// The binder limits deserialization to the frame types listed in
+        /// ReplaySerializationBinder.
+        /// </summary>
+        private BinaryFormatter binaryFormatter = new BinaryFormatter { Binder = new ReplaySerializationBinder() };
+
+        private FileStream fileStream;
+
+        private string recordFilename = Path.Combine(Environment.CurrentDirectory, "record.replay");
+		public string RecordFilename
+		{
+			get { return recordFilename; }
+			set { recordFilename = value; }
+		}
+
+
+        internal void InitPlaybackFile(MocKinectMode mockMode)
+        {
+            // Each stream uses its own file, for example record.Depth and record.Video in the
+            // current directory.
+            RecordFilename = Path.Combine(Environment.CurrentDirectory, "record." + StreamType.ToString());
+            if (fileStream != null)
+            {
+                fileStream.Close();
+                fileStream = null;
+            }
+            if (mockMode == MocKinectMode.Replay || mockMode == MocKinectMode.Record)
+            {
+                // Replay requires the file to exist; Record overwrites any existing file.
+                fileStream = new FileStream(RecordFilename, mockMode == MocKinectMode.Replay ? FileMode.Open : FileMode.Create);
+
+                // Start with fresh buffer
+                serializedImagesBufferIndex = 0;
+            }
+        }
+
+        CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+
+		public void Record(ImageFrame frame)
+		{
+            serializedImagesBuffer[serializedImagesBufferIndex] = (SerialisableImageFrame)frame;
+
+            serializedImagesBufferIndex++;
+            // With 15 slots, the array is written after frames 15, 30, 45 and so on.
+            if (serializedImagesBufferIndex == serializedImagesBuffer.Length)
+            {
+                binaryFormatter.Serialize(fileStream, serializedImagesBuffer);
+                serializedImagesBufferIndex = 0;
+            }
+		}
+
+        private SerialisableImageFrame currentFrame;
+        private bool DeserializeFrame(int MillisecondsWait)
+        {
+            if (currentFrame == null)
+            {
+                if (serializedImagesBufferIndex == 0)
+                {
+                    // At end of file, replay loops back to the first batch so playback repeats
+                    // indefinitely.
+                    if (fileStream.Position == fileStream.Length)
+                        fileStream.Seek(0, SeekOrigin.Begin);
+
+                    // A new batch is read only when the index wraps to 0, and a new batch replaces
+                    // the previous array.
+                    serializedImagesBuffer = (SerialisableImageFrame[])binaryFormatter.Deserialize(fileStream);
+                }
+
+                currentFrame = serializedImagesBuffer[serializedImagesBufferIndex];
+                serializedImagesBufferIndex++;
+
+                if (serializedImagesBufferIndex == serializedImagesBuffer.Length)
+                    serializedImagesBufferIndex = 0;
+            }
+            return true;
+        }
+
+		internal ImageFrame ReadNextFrame(int MillisecondsWait)
+		{
+		    ImageFrame frame = null;
+
+            if (DeserializeFrame(MillisecondsWait))
+            {
+                frame = (ImageFrame)currentFrame;
+
+                // Clearing currentFrame makes the next call take the following buffered frame.
+                currentFrame = null;// Indicates we're waiting for new frame
+            }
+
+			return frame;
+		}
+
+        SynchronizationContext context;
+
+        public void Play()
+        {
+            context = SynchronizationContext.Current;
+
+            var sr = new StreamReader(RecordFilename);
+        }
+
+
+
+
+		#endregion
+
+	}
+
+    /// <summary>
+    /// Accepts only the frame, image, enum and byte array types, matched by full name and simple
+    /// assembly name; anything else throws.
+    /// </summary>
+    internal sealed class ReplaySerializationBinder : SerializationBinder
+    {
+        private static readonly Type[] AllowedTypes =
+        {
+            typeof(SerialisableImageFrame[]),
+            typeof(SerialisableImageFrame),
+            typeof(SerialisablePlanarImage),
+            typeof(ImageType),
+            typeof(ImageResolution),
+            typeof(byte[])
+        };
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            string simpleAssemblyName = new AssemblyName(assemblyName).Name;
+
+            foreach (Type allowedType in AllowedTypes)
+            {
+                if (allowedType.FullName == typeName && allowedType.Assembly.GetName().Name == simpleAssemblyName)
+                    return allowedType;
+            }
+
+            throw new SerializationException("Unexpected type in replay file: " + typeName);
+        }
+    }
+
+    [Serializable]
+    public class SerialisablePlanarImage
+    {
+        public Int32 Width;
+        public Int32 Height;
+        public Int32 BytesPerPixel;
+        public byte[] Bits;
+
+        /// <summary>
+        /// Bits is shared by reference with the source image.
+        /// </summary>
+        public static explicit operator SerialisablePlanarImage(PlanarImage planarImage)
+        {
+            SerialisablePlanarImage serialisablePlanarImage = new SerialisablePlanarImage
+                                                              {
+                                                                  Width = planarImage.Width,
+                                                                  Height = planarImage.Height,
+                                                                  BytesPerPixel = planarImage.BytesPerPixel,
+                                                                  Bits = planarImage.Bits
+                                                              };
+            return serialisablePlanarImage;
+        }
+
+
+
+        public static explicit operator PlanarImage(SerialisablePlanarImage serialisablePlanarImage)
+        {
+            PlanarImage planarImage = new PlanarImage
+                                          {
+                                              Width = serialisablePlanarImage.Width,
+                                              Height = serialisablePlanarImage.Height,
+                                              BytesPerPixel = serialisablePlanarImage.BytesPerPixel,
+                                              Bits = serialisablePlanarImage.Bits
+                                          };
+            return planarImage;
+        }
+    }
+
+    [Serializable]
+    public class SerialisableImageFrame
+    {
+        public Int64 Timestamp;
+        public Int32 FrameNumber;
+        /// <summary>
+        /// Resolution is not set by the conversion below, so recorded files keep its default value.
+        /// </summary>
+        public ImageType Type;
+
+        //If we don't store the Resolution we can put 
+        //a different resolution in the Replay.
+        public ImageResolution Resolution;
+        
+        public SerialisablePlanarImage Image;
+
+        public static explicit operator SerialisableImageFrame(ImageFrame imageFrame)
+        {
+            SerialisableImageFrame serialisableImageFrame = new SerialisableImageFrame
+                                                            {
+                                                                FrameNumber = imageFrame.FrameNumber,
+                                                                Image = (SerialisablePlanarImage)imageFrame.Image,
+                                                                Timestamp = imageFrame.Timestamp,
+                                                                Type = imageFrame.Type
+                                                            };
+            return serialisableImageFrame;
+        }
+
+        public static explicit operator ImageFrame(SerialisableImageFrame serialisableImageFrame)
+        {
+            ImageFrame imageFrame = new ImageFrame
+                                    {
+                                        FrameNumber = serialisableImageFrame.FrameNumber,
+                                        Image = (PlanarImage)serialisableImageFrame.Image,
+                                        Timestamp = serialisableImageFrame.Timestamp,
+                                        Type = serialisableImageFrame.Type
+                                    };
+            return imageFrame;
+        }
+
+        
+    }
+}

@@ -122,11 +122,12 @@ namespace MocKinect
 		{
 			runtimeOptions = options;
 
-            // Only initializes a Runtime this method creates; one already created by SetMode is
-            // left as it is.
-            if (MockMode != MocKinectMode.Replay && RealKinectRuntime == null)
+            // Outside Replay, initializes the real Runtime with these options: the one SetMode
+            // created, or a new one when there is none.
+            if (MockMode != MocKinectMode.Replay)
             {
-                RealKinectRuntime = new Runtime();
+                if (RealKinectRuntime == null)
+                    RealKinectRuntime = new Runtime();
 
                 // Failures such as no device attached are swallowed, so the proxy stays usable
                 // without hardware.

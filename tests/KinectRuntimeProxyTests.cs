@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Research.Kinect.Nui;
 using Xunit;
@@ -105,6 +106,56 @@ namespace MocKinect.Tests
             Assert.Same(proxy.RealKinectRuntime, sender);
             Assert.Equal(320, args.ImageFrame.Image.Width);
             proxy.Uninitialize();
+        }
+
+        /// <summary>
+        /// Runs each posted callback at once, on the poster's thread, and counts them.
+        /// </summary>
+        private sealed class CountingContext : SynchronizationContext
+        {
+            public Int32 Posts;
+
+            public override void Post(SendOrPostCallback callback, Object state)
+            {
+                Interlocked.Increment(ref Posts);
+                callback(state);
+            }
+        }
+
+        [Fact]
+        public void Play_RaisesTheRecordedFramesThroughTheCapturedContext_UntilTheModeChanges()
+        {
+            var proxy = new KinectRuntimeProxy(MocKinectMode.Record);
+            List<ImageFrame> recorded = TakeDepthFrames(proxy, 30);
+            proxy.SetMode(MocKinectMode.Replay);
+            var played = new List<Int32>();
+            var thirtyPlayed = new ManualResetEventSlim();
+            proxy.DepthFrameReady += (sender, e) =>
+            {
+                lock (played)
+                {
+                    played.Add(e.ImageFrame.FrameNumber);
+                    if (played.Count == 30)
+                        thirtyPlayed.Set();
+                }
+            };
+
+            SynchronizationContext previousContext = SynchronizationContext.Current;
+            var context = new CountingContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            proxy.DepthStream.Play();
+            SynchronizationContext.SetSynchronizationContext(previousContext);
+
+            Assert.True(thirtyPlayed.Wait(5000));
+            proxy.SetMode(MocKinectMode.None);
+            Int32 playedBeforeNone;
+            lock (played)
+                playedBeforeNone = played.Count;
+            Thread.Sleep(200);
+
+            Assert.Equal(recorded.ConvertAll(frame => frame.FrameNumber), played.GetRange(0, 30));
+            Assert.Equal(playedBeforeNone, played.Count);
+            Assert.True(context.Posts >= 30);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Research.Kinect.Nui;
 
 namespace MocKinect.Proxies
@@ -146,6 +147,11 @@ namespace MocKinect.Proxies
 
         internal void InitPlaybackFile(MocKinectMode mockMode)
         {
+            // Stops a playback before its file is closed; a frame it is reading is read first.
+            lock (playbackLock)
+                cancellationTokenSource.Cancel();
+            cancellationTokenSource = new CancellationTokenSource();
+
             // Each stream uses its own file, for example record.Depth and record.Video in the
             // current directory.
             RecordFilename = Path.Combine(Environment.CurrentDirectory, "record." + StreamType.ToString());
@@ -165,6 +171,7 @@ namespace MocKinect.Proxies
         }
 
         CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+        readonly Object playbackLock = new Object();
 
 		public void Record(ImageFrame frame)
 		{
@@ -222,11 +229,56 @@ namespace MocKinect.Proxies
 
         SynchronizationContext context;
 
+        /// <summary>
+        /// In Replay mode, raises this stream's frame event for each recorded frame, in the
+        /// background and paced by the recorded time stamps, until the file is closed on a mode
+        /// change. The events are posted to the caller's SynchronizationContext when it has one.
+        /// </summary>
         public void Play()
         {
             context = SynchronizationContext.Current;
 
-            var sr = new StreamReader(RecordFilename);
+            // Outside Replay mode no recording is open, so there is nothing to play.
+            if (mocKinectRuntime.MockMode != MocKinectMode.Replay)
+                return;
+
+            CancellationToken token = cancellationTokenSource.Token;
+            EventHandler<ImageFrameReadyEventArgs> frameReady = mocKinectRuntime.kinectRuntime_VideoFrameReady;
+            if (StreamType == ImageStreamType.Depth)
+                frameReady = mocKinectRuntime.kinectRuntime_DepthFrameReady;
+            Task.Run(() => PlayFrames(token, frameReady));
+        }
+
+        private void PlayFrames(CancellationToken token, EventHandler<ImageFrameReadyEventArgs> frameReady)
+        {
+            Int64 previousTimestamp = Int64.MaxValue;
+            while (true)
+            {
+                ImageFrame frame;
+                lock (playbackLock)
+                {
+                    if (token.IsCancellationRequested)
+                        return;
+                    frame = ReadNextFrame(0);
+                }
+
+                // Waits as long as the recording did since the previous frame; the first frame,
+                // and the first again after the last, go at once.
+                if (token.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(Math.Max(0, frame.Timestamp - previousTimestamp))))
+                    return;
+                previousTimestamp = frame.Timestamp;
+
+                SendOrPostCallback raise = state =>
+                {
+                    lock (playbackLock)
+                        if (!token.IsCancellationRequested)
+                            frameReady(mocKinectRuntime, new ImageFrameReadyEventArgs { ImageFrame = frame });
+                };
+                if (context != null)
+                    context.Post(raise, null);
+                else
+                    raise(null);
+            }
         }
 
 

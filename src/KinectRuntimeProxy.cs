@@ -13,6 +13,8 @@ namespace MocKinect
 
         public ImageStreamProxy VideoStream { get; private set; }
 
+        public SkeletonStreamProxy SkeletonEngine { get; private set; }
+
 
 		internal MocKinectMode MockMode;
 
@@ -27,6 +29,7 @@ namespace MocKinect
 			NuiCamera = new CameraProxy(this);
 			DepthStream = new ImageStreamProxy(this, ImageStreamType.Depth);
 			VideoStream = new ImageStreamProxy(this, ImageStreamType.Video);
+			SkeletonEngine = new SkeletonStreamProxy(this);
 
 			SetMode(mockMode);
 		}
@@ -44,6 +47,7 @@ namespace MocKinect
 			// Replay mode.
 			VideoStream.InitPlaybackFile(MockMode);
 			DepthStream.InitPlaybackFile(MockMode);
+			SkeletonEngine.InitPlaybackFile(MockMode);
 
 			// Both None and Record need the real device; Replay never creates a Runtime here.
 			if (MockMode == MocKinectMode.None || MockMode == MocKinectMode.Record)
@@ -137,6 +141,14 @@ namespace MocKinect
                 }
                 catch (Exception)
                 {
+                }
+
+                // As Open does for the image frames, the device handler is registered only if the
+                // application subscribed before, and removed first so it is never registered twice.
+                if (HasSkeletonInvokations())
+                {
+                    RealKinectRuntime.SkeletonFrameReady -= kinectRuntime_SkeletonFrameReady;
+                    RealKinectRuntime.SkeletonFrameReady += kinectRuntime_SkeletonFrameReady; // Register
                 }
             }
 		}

@@ -2,6 +2,7 @@
 // sensor that computes every frame, with only the members that MocKinect calls.
 using System;
 using System.Diagnostics;
+using System.Threading;
 
 namespace Microsoft.Research.Kinect.Nui
 {
@@ -16,11 +17,13 @@ namespace Microsoft.Research.Kinect.Nui
 
     /// <summary>
     /// The simulated sensor. Its streams can be opened only for the options given to Initialize;
-    /// once open, they raise their frame events from a timer until Uninitialize.
+    /// once open, they raise their frame events from a timer until Uninitialize, as it does the
+    /// skeleton frames once initialized with UseSkeletalTracking.
     /// </summary>
     public class Runtime
     {
         private readonly Stopwatch clock = Stopwatch.StartNew();
+        private Timer skeletonTimer;
 
         public Runtime()
         {
@@ -29,6 +32,7 @@ namespace Microsoft.Research.Kinect.Nui
                 frame => DepthFrameReady?.Invoke(this, new ImageFrameReadyEventArgs { ImageFrame = frame }));
             VideoStream = new ImageStream(this, RuntimeOptions.UseColor, 4,
                 frame => VideoFrameReady?.Invoke(this, new ImageFrameReadyEventArgs { ImageFrame = frame }));
+            SkeletonEngine = new SkeletonEngine(this);
         }
 
         public Camera NuiCamera { get; private set; }
@@ -37,8 +41,11 @@ namespace Microsoft.Research.Kinect.Nui
 
         public ImageStream VideoStream { get; private set; }
 
+        public SkeletonEngine SkeletonEngine { get; private set; }
+
         public event EventHandler<ImageFrameReadyEventArgs> DepthFrameReady;
         public event EventHandler<ImageFrameReadyEventArgs> VideoFrameReady;
+        public event EventHandler<SkeletonFrameReadyEventArgs> SkeletonFrameReady;
 
         internal RuntimeOptions Options { get; private set; }
 
@@ -53,11 +60,15 @@ namespace Microsoft.Research.Kinect.Nui
         public void Initialize(RuntimeOptions options)
         {
             Options = options;
+            skeletonTimer?.Dispose();
+            if ((options & RuntimeOptions.UseSkeletalTracking) != 0)
+                skeletonTimer = new Timer(state => SkeletonFrameReady?.Invoke(this, new SkeletonFrameReadyEventArgs { SkeletonFrame = SkeletonEngine.ComputeFrame() }), null, 33, 33);
         }
 
         public void Uninitialize()
         {
             Options = 0;
+            skeletonTimer?.Dispose();
             DepthStream.Close();
             VideoStream.Close();
         }

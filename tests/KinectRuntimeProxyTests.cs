@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
@@ -159,6 +160,56 @@ namespace MocKinect.Tests
         }
 
         [Fact]
+        public async Task SkeletonFrames_ReachAnAppThatSubscribedBeforeInitialize()
+        {
+            var proxy = new KinectRuntimeProxy(MocKinectMode.None);
+            var received = new List<(Object Sender, SkeletonFrame Frame)>();
+            var threeReceived = new TaskCompletionSource();
+            proxy.SkeletonFrameReady += (sender, e) =>
+            {
+                lock (received)
+                {
+                    received.Add((sender, e.SkeletonFrame));
+                    if (received.Count == 3)
+                        threeReceived.SetResult();
+                }
+            };
+
+            proxy.Initialize(RuntimeOptions.UseSkeletalTracking);
+            proxy.Initialize(RuntimeOptions.UseSkeletalTracking);
+            Runtime runtime = proxy.RealKinectRuntime;
+
+            await threeReceived.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            proxy.Uninitialize();
+            lock (received)
+            {
+                Assert.All(received, frame => Assert.Same(runtime, frame.Sender));
+                Assert.Equal(received.Count, received.Select(frame => frame.Frame.FrameNumber).Distinct().Count());
+            }
+        }
+
+        [Fact]
+        public void SkeletonFrames_AreRecordedAndReplayedInOrder()
+        {
+            var proxy = new KinectRuntimeProxy(MocKinectMode.Record);
+            proxy.Initialize(RuntimeOptions.UseSkeletalTracking);
+            var recorded = new List<SkeletonFrame>();
+            for (Int32 i = 0; i < 15; i++)
+                recorded.Add(proxy.SkeletonEngine.GetNextFrame(0));
+            proxy.Uninitialize();
+            proxy.SetMode(MocKinectMode.Replay);
+
+            for (Int32 i = 0; i <= 15; i++)
+            {
+                SkeletonFrame expected = recorded[i % 15], frame = proxy.SkeletonEngine.GetNextFrame(0);
+                Assert.Equal((expected.FrameNumber, expected.TimeStamp), (frame.FrameNumber, frame.TimeStamp));
+                Assert.Equal(expected.Skeletons.Select(skeleton => skeleton.TrackingState), frame.Skeletons.Select(skeleton => skeleton.TrackingState));
+                Assert.Equal(expected.Skeletons[0].Joints.Cast<Joint>().Select(joint => (joint.ID, joint.Position)),
+                    frame.Skeletons[0].Joints.Cast<Joint>().Select(joint => (joint.ID, joint.Position)));
+            }
+        }
+
+        [Fact]
         public void Camera_AsksTheSensor_OrWithoutOneGivesZeroAndTheIdentity()
         {
             var proxy = new KinectRuntimeProxy(MocKinectMode.Record);
@@ -181,6 +232,7 @@ namespace MocKinect.Tests
             Assert.Throws<FileNotFoundException>(() => new KinectRuntimeProxy(MocKinectMode.Replay));
 
             File.WriteAllBytes("record.Video", new Byte[0]);
+            File.WriteAllBytes("record.Skeleton", new Byte[0]);
             using (FileStream file = File.Create("record.Depth"))
             {
 #pragma warning disable SYSLIB0011

@@ -1,23 +1,15 @@
 using System;
-using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Research.Kinect.Nui;
 
 namespace MocKinect.Proxies
 {
-	public class ImageStreamProxy : BaseProxy
+	public class ImageStreamProxy : RecordingProxy<SerialisableImageFrame>
 	{
 		#region proxy
-
-        /// <summary>
-        /// Frames are written and read in batches of this many; one serialized array holds exactly
-        /// this count.
-        /// </summary>
-        const int NumberFiles = 15;
 
 		public ImageStreamProxy(KinectRuntimeProxy mocKinectRuntime, ImageStreamType streamType)
 			: base(mocKinectRuntime)
@@ -123,51 +115,19 @@ namespace MocKinect.Proxies
 		#endregion
 
 		#region replay
-        private int serializedImagesBufferIndex = 0;
-        /// <summary>
-        /// Holds one batch; in Record mode frames wait here until the batch fills, so up to 14
-        /// trailing frames are never written.
-        /// </summary>
-        private SerialisableImageFrame[] serializedImagesBuffer = new SerialisableImageFrame[NumberFiles];
-        /// <summary>
-        /// The binder limits deserialization to the frame types listed in
-        /// ReplaySerializationBinder.
-        /// </summary>
-        private BinaryFormatter binaryFormatter = new BinaryFormatter { Binder = new ReplaySerializationBinder() };
-
-        private FileStream fileStream;
-
-        private string recordFilename = Path.Combine(Environment.CurrentDirectory, "record.replay");
-		public string RecordFilename
-		{
-			get { return recordFilename; }
-			set { recordFilename = value; }
-		}
-
-
-        internal void InitPlaybackFile(MocKinectMode mockMode)
+        internal override void InitPlaybackFile(MocKinectMode mockMode)
         {
             // Stops a playback before its file is closed; a frame it is reading is read first.
             lock (playbackLock)
                 cancellationTokenSource.Cancel();
             cancellationTokenSource = new CancellationTokenSource();
 
-            // Each stream uses its own file, for example record.Depth and record.Video in the
-            // current directory.
-            RecordFilename = Path.Combine(Environment.CurrentDirectory, "record." + StreamType.ToString());
-            if (fileStream != null)
-            {
-                fileStream.Close();
-                fileStream = null;
-            }
-            if (mockMode == MocKinectMode.Replay || mockMode == MocKinectMode.Record)
-            {
-                // Replay requires the file to exist; Record overwrites any existing file.
-                fileStream = new FileStream(RecordFilename, mockMode == MocKinectMode.Replay ? FileMode.Open : FileMode.Create);
+            base.InitPlaybackFile(mockMode);
+        }
 
-                // Start with fresh buffer
-                serializedImagesBufferIndex = 0;
-            }
+        protected override String RecordName
+        {
+            get { return StreamType.ToString(); }
         }
 
         CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
@@ -175,56 +135,12 @@ namespace MocKinect.Proxies
 
 		public void Record(ImageFrame frame)
 		{
-            serializedImagesBuffer[serializedImagesBufferIndex] = (SerialisableImageFrame)frame;
-
-            serializedImagesBufferIndex++;
-            // With 15 slots, the array is written after frames 15, 30, 45 and so on.
-            if (serializedImagesBufferIndex == serializedImagesBuffer.Length)
-            {
-                binaryFormatter.Serialize(fileStream, serializedImagesBuffer);
-                serializedImagesBufferIndex = 0;
-            }
+            RecordFrame((SerialisableImageFrame)frame);
 		}
-
-        private SerialisableImageFrame currentFrame;
-        private bool DeserializeFrame(int MillisecondsWait)
-        {
-            if (currentFrame == null)
-            {
-                if (serializedImagesBufferIndex == 0)
-                {
-                    // At end of file, replay loops back to the first batch so playback repeats
-                    // indefinitely.
-                    if (fileStream.Position == fileStream.Length)
-                        fileStream.Seek(0, SeekOrigin.Begin);
-
-                    // A new batch is read only when the index wraps to 0, and a new batch replaces
-                    // the previous array.
-                    serializedImagesBuffer = (SerialisableImageFrame[])binaryFormatter.Deserialize(fileStream);
-                }
-
-                currentFrame = serializedImagesBuffer[serializedImagesBufferIndex];
-                serializedImagesBufferIndex++;
-
-                if (serializedImagesBufferIndex == serializedImagesBuffer.Length)
-                    serializedImagesBufferIndex = 0;
-            }
-            return true;
-        }
 
 		internal ImageFrame ReadNextFrame(int MillisecondsWait)
 		{
-		    ImageFrame frame = null;
-
-            if (DeserializeFrame(MillisecondsWait))
-            {
-                frame = (ImageFrame)currentFrame;
-
-                // Clearing currentFrame makes the next call take the following buffered frame.
-                currentFrame = null;// Indicates we're waiting for new frame
-            }
-
-			return frame;
+            return (ImageFrame)ReadNextRecordedFrame(MillisecondsWait);
 		}
 
         SynchronizationContext context;
@@ -301,6 +217,11 @@ namespace MocKinect.Proxies
             typeof(SerialisablePlanarImage),
             typeof(ImageType),
             typeof(ImageResolution),
+            typeof(SerialisableSkeletonFrame),
+            typeof(SerialisableSkeletonData),
+            typeof(SerialisableJoint),
+            typeof(SkeletonTrackingState),
+            typeof(JointID),
             typeof(byte[])
         };
 

@@ -104,7 +104,7 @@ namespace MocKinect.Proxies
             {
                 realImageFrame = realImageStream.GetNextFrame(MillisecondsWait);
 
-                if (mocKinectRuntime.MockMode == MocKinectMode.Record)
+                if (mocKinectRuntime.MockMode == MocKinectMode.Record && realImageFrame != null)
                     Record(realImageFrame);
 
                 return realImageFrame; // Real

@@ -30,7 +30,7 @@ namespace MocKinect.Proxies
             {
                 realSkeletonFrame = mocKinectRuntime.RealKinectRuntime.SkeletonEngine.GetNextFrame(MillisecondsWait);
 
-                if (mocKinectRuntime.MockMode == MocKinectMode.Record)
+                if (mocKinectRuntime.MockMode == MocKinectMode.Record && realSkeletonFrame != null)
                     Record(realSkeletonFrame);
             }
 

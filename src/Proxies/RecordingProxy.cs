@@ -14,7 +14,7 @@ namespace MocKinect.Proxies
         /// Frames are written and read in batches of this many; one serialized array holds exactly
         /// this count.
         /// </summary>
-        const int NumberFiles = 15;
+        const int FramesPerBatch = 15;
 
         protected RecordingProxy(KinectRuntimeProxy mocKinectRuntime)
             : base(mocKinectRuntime)
@@ -31,7 +31,7 @@ namespace MocKinect.Proxies
         /// Holds one batch; in Record mode frames wait here until the batch fills, so up to 14
         /// trailing frames are never written.
         /// </summary>
-        private TSerialisableFrame[] serializedImagesBuffer = new TSerialisableFrame[NumberFiles];
+        private TSerialisableFrame[] serializedImagesBuffer = new TSerialisableFrame[FramesPerBatch];
         /// <summary>
         /// The binder limits deserialization to the frame types listed in
         /// ReplaySerializationBinder.

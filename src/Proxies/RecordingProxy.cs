@@ -26,12 +26,12 @@ namespace MocKinect.Proxies
         /// </summary>
         protected abstract String RecordName { get; }
 
-        private int serializedImagesBufferIndex = 0;
+        private int serializedFramesBufferIndex = 0;
         /// <summary>
         /// Holds one batch; in Record mode frames wait here until the batch fills, so up to 14
         /// trailing frames are never written.
         /// </summary>
-        private TSerialisableFrame[] serializedImagesBuffer = new TSerialisableFrame[FramesPerBatch];
+        private TSerialisableFrame[] serializedFramesBuffer = new TSerialisableFrame[FramesPerBatch];
         /// <summary>
         /// The binder limits deserialization to the frame types listed in
         /// ReplaySerializationBinder.
@@ -64,20 +64,20 @@ namespace MocKinect.Proxies
                 fileStream = new FileStream(RecordFilename, mockMode == MocKinectMode.Replay ? FileMode.Open : FileMode.Create);
 
                 // Start with fresh buffer
-                serializedImagesBufferIndex = 0;
+                serializedFramesBufferIndex = 0;
             }
         }
 
         protected void RecordFrame(TSerialisableFrame frame)
         {
-            serializedImagesBuffer[serializedImagesBufferIndex] = frame;
+            serializedFramesBuffer[serializedFramesBufferIndex] = frame;
 
-            serializedImagesBufferIndex++;
+            serializedFramesBufferIndex++;
             // With 15 slots, the array is written after frames 15, 30, 45 and so on.
-            if (serializedImagesBufferIndex == serializedImagesBuffer.Length)
+            if (serializedFramesBufferIndex == serializedFramesBuffer.Length)
             {
-                binaryFormatter.Serialize(fileStream, serializedImagesBuffer);
-                serializedImagesBufferIndex = 0;
+                binaryFormatter.Serialize(fileStream, serializedFramesBuffer);
+                serializedFramesBufferIndex = 0;
             }
         }
 
@@ -86,7 +86,7 @@ namespace MocKinect.Proxies
         {
             if (currentFrame == null)
             {
-                if (serializedImagesBufferIndex == 0)
+                if (serializedFramesBufferIndex == 0)
                 {
                     // At end of file, replay loops back to the first batch so playback repeats
                     // indefinitely.
@@ -95,14 +95,14 @@ namespace MocKinect.Proxies
 
                     // A new batch is read only when the index wraps to 0, and a new batch replaces
                     // the previous array.
-                    serializedImagesBuffer = (TSerialisableFrame[])binaryFormatter.Deserialize(fileStream);
+                    serializedFramesBuffer = (TSerialisableFrame[])binaryFormatter.Deserialize(fileStream);
                 }
 
-                currentFrame = serializedImagesBuffer[serializedImagesBufferIndex];
-                serializedImagesBufferIndex++;
+                currentFrame = serializedFramesBuffer[serializedFramesBufferIndex];
+                serializedFramesBufferIndex++;
 
-                if (serializedImagesBufferIndex == serializedImagesBuffer.Length)
-                    serializedImagesBufferIndex = 0;
+                if (serializedFramesBufferIndex == serializedFramesBuffer.Length)
+                    serializedFramesBufferIndex = 0;
             }
             return true;
         }
